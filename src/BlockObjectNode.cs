@@ -6,7 +6,7 @@ namespace ALBELOR.RichDoc.Model;
 public record BlockObjectNode(
     NodeId<Marker.BlockObject> TypedId,
     string ObjectType,
-    Dictionary<string, string> Payload) : BlockNode(TypedId)
+    Dictionary<string, string> Payload) : BlockNode(TypedId.Value)
 {
     /// <summary>
     /// Hides the base Id with the typed id, so callers holding a BlockObjectNode get

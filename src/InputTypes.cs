@@ -44,6 +44,19 @@ public enum InputType
     /// Apply underline formatting to selection.
     /// </summary>
     FormatUnderline,
+
+    /// <summary>
+    /// Toggle the selected paragraphs between a heading of level 1, 2 or 3 and a normal paragraph.
+    /// </summary>
+    FormatHeading1,
+    FormatHeading2,
+    FormatHeading3,
+
+    /// <summary>
+    /// Toggle the selected paragraphs between a bullet or numbered list item and a normal paragraph.
+    /// </summary>
+    FormatBullet,
+    FormatNumbered,
 }
 
 /// <summary>

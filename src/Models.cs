@@ -65,7 +65,8 @@ namespace ALBELOR.RichDoc.Model
                 throw new InvalidOperationException($"Invertierung fehlgeschlagen: Block {BlockId} existiert im Snapshot nicht.");
 
             // finde den absoluten Index des Blocks im Dokument
-            int docIndex = snapshotBeforeOp.Document.RootNodes.FindIndex(n => n.Id == BlockId);
+            var blockId = BlockId;
+            int docIndex = snapshotBeforeOp.Document.RootNodes.FindIndex(n => n.Id == blockId);
 
             if (docIndex == -1)
                 throw new InvalidOperationException($"Invertierung fehlgeschlagen: Block {BlockId} nicht in RootNodes gefunden.");
@@ -117,10 +118,11 @@ namespace ALBELOR.RichDoc.Model
             if (!snapshotBeforeOp.NodeLookup.TryGetValue(ParentBlockId, out var parentNode) || parentNode is not ParagraphNode para)
                 throw new InvalidOperationException($"Invertierung fehlgeschlagen: Paragraph {ParentBlockId} existiert nicht.");
 
-            var inline = para.Children.FirstOrDefault(c => c.Id == InlineNodeId)
+            var inlineId = InlineNodeId;
+            var inline = para.Children.FirstOrDefault(c => c.Id == inlineId)
                 ?? throw new InvalidOperationException($"Invertierung fehlgeschlagen: Inline {InlineNodeId} nicht im Paragraph gefunden.");
 
-            int index = para.Children.FindIndex(c => c.Id == InlineNodeId);
+            int index = para.Children.FindIndex(c => c.Id == inlineId);
 
             NodePos insertPos;
             // When a text node comes right before the deleted inline, the reinsert position is the

@@ -8,9 +8,9 @@ public record ParagraphNode(
     NodeId<Paragraph> TypedId, 
     List<InlineNode> Children,
     List<Annotation> Annotations,
-    ParaType Type, 
-    int Depth,
-    int? Order) 
+    ParaType Type = ParaType.Normal, 
+    int Depth = 0,
+    int? Order = null) 
     : BlockNode(TypedId.Value)
 {
     /// <summary>

@@ -1,0 +1,75 @@
+using ALBELOR.RichDoc.Model;
+using ALBELOR.RichDoc.Model.Marker;
+
+namespace ALBELOR.RichDoc.Model.Tests;
+
+public class CodecAndIdTests
+{
+    [Fact]
+    public void Markup_RoundTripsEveryKindOfNode()
+    {
+        const string markup = "## Title\n\n"
+            + "- *it* **bold** __under__ @[u1](Ann) ![](pic.png)\n{comment 0-2 by=\"Ann\"}\n\n"
+            + "  3. nested\n\n"
+            + "![alt](img.png)\n\n"
+            + "{blockObject chart k=\"v\"}\n\n"
+            + "|\n| a | b |\n";
+        var doc = DocumentMarkdownSerializer.Deserialize(markup);
+
+        Assert.Equal(markup, DocumentMarkdownSerializer.Serialize(doc));
+        var item = (ParagraphNode)doc.RootNodes[1];
+        Assert.Equal((ParaType.Bullet, 0), (item.Type, item.Depth));
+        Assert.Contains(item.Children, c => c is MentionNode { UserId: "u1", DisplayName: "Ann" });
+        Assert.Contains(item.Children, c => c is ImageInlineNode { Url: "pic.png" });
+        Assert.Equal("Ann", item.Annotations.Single(a => a.Type == "comment").Metadata!["by"]);
+        var nested = (ParagraphNode)doc.RootNodes[2];
+        Assert.Equal((ParaType.Numbered, 1, (int?)3), (nested.Type, nested.Depth, nested.Order));
+        Assert.IsType<ImageBlockNode>(doc.RootNodes[3]);
+        Assert.Equal("v", ((BlockObjectNode)doc.RootNodes[4]).Payload["k"]);
+        Assert.Equal(2, ((TableBlockNode)doc.RootNodes[5]).Rows[0].Cells.Count);
+    }
+
+    [Fact]
+    public void FromDocumentAndFindHighestId_ReachIntoTables()
+    {
+        var text = new TextNode(new NodeId<Text>(9), "cell");
+        var para = new ParagraphNode(new NodeId<Paragraph>(4), [text], []);
+        var cell = new TableCellNode(new NodeId<TableCell>(3), [para]);
+        var row = new TableRowNode(new NodeId<TableRow>(2), [cell]);
+        var doc = new Document([new TableBlockNode(new NodeId<Table>(1), [row])]);
+
+        Assert.Equal(9u, DocumentIdAnalyzer.FindHighestId(doc));
+        var state = DocumentState.FromDocument(doc);
+        Assert.Same(text, state.NodeLookup[9]);
+        Assert.Equal(new uint[] { 4, 3, 2, 1 }, new uint[] { state.ParentLookup[9], state.ParentLookup[4], state.ParentLookup[3], state.ParentLookup[2] });
+    }
+
+    [Fact]
+    public void IdProvider_PrintsIdsAndFailsWhenTheRangeIsSpent()
+    {
+        var ids = new DocumentIdProvider(uint.MaxValue - 1);
+        Assert.Equal($"Text_{uint.MaxValue - 1}", ids.GenerateId<Text>().ToString());
+        Assert.Equal("#7@3", new NodePos(7, 3).ToString());
+
+        var error = Assert.ThrowsAny<Exception>(() => ids.GenerateId<Paragraph>());
+        Assert.Equal("DocumentIdOverflowException", error.GetType().Name);
+    }
+
+    [Fact]
+    public void TryParse_KnowsBrowserNamesOnly()
+    {
+        Assert.True(InputTypeExtensions.TryParse("deleteContentBackward", out var type));
+        Assert.Equal(InputType.DeleteContentBackward, type);
+        Assert.False(InputTypeExtensions.TryParse("InsertText", out _));
+    }
+
+    [Fact]
+    public void Builder_ReadsCaretMarksAndParagraphTypes()
+    {
+        var state = DocumentBuilder.Build("[p:1,h2] {t:2}ab▲cd\n[p:3,b1] {t:4}ef▼gh");
+
+        Assert.Equal(new Selection(new NodePos(2, 2), new NodePos(4, 2)), state.Selection);
+        Assert.Equal("## abcd\n\n  - efgh", DocumentMarkdownSerializer.Serialize(state.DocumentState.Document));
+        Assert.Equal(3u, state.DocumentState.ParentLookup[4]);
+    }
+}

@@ -1,0 +1,100 @@
+using ALBELOR.RichDoc.Model;
+using static ALBELOR.RichDoc.Model.Tests.Doc;
+
+namespace ALBELOR.RichDoc.Model.Tests;
+
+public class EditingTests
+{
+    [Fact]
+    public void Typing_InsertsAtCaretAndReplacesASelection()
+    {
+        var (engine, state) = Load("Hello world");
+        var typed = engine.Run(state, InputType.InsertText, Selection.Cursor(Pos(state, 0, 0, 5)), ",");
+        Assert.Equal("Hello, world", typed.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 6)), typed.NewState.Selection);
+
+        var replaced = engine.Run(typed.NewState, InputType.InsertText, new Selection(Pos(state, 0, 0, 7), Pos(state, 0, 0, 12)), "there");
+        Assert.Equal("Hello, there", replaced.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 12)), replaced.NewState.Selection);
+    }
+
+    [Fact]
+    public void Enter_SplitsTheParagraphAtTheCaret()
+    {
+        var (engine, state) = Load("- Hello **world**");
+        var result = engine.Run(state, InputType.InsertParagraph, Selection.Cursor(Pos(state, 0, 0, 7)));
+        Assert.Equal("- Hello **w**\n\n**orld**", result.Markup());
+        Assert.Equal(Selection.Cursor(Pos(result.NewState, 1, 0, 0)), result.NewState.Selection);
+    }
+
+    [Fact]
+    public void Backspace_DeletesOneCharacter()
+    {
+        var (engine, state) = Load("Hello");
+        var result = engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 0, 0, 5)));
+        Assert.Equal("Hell", result.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 4)), result.NewState.Selection);
+    }
+
+    [Fact]
+    public void Backspace_AtAParagraphStart_MergesItIntoThePreviousOne()
+    {
+        var (engine, state) = Load("Hello\n\n**world**");
+        var result = engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 1, 0, 0)));
+        Assert.Equal("Hello**world**", result.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 5)), result.NewState.Selection);
+    }
+
+    [Fact]
+    public void ShiftEnter_InsertsALineBreak()
+    {
+        var (engine, state) = Load("ab");
+        var result = engine.Run(state, InputType.InsertLineBreak, Selection.Cursor(Pos(state, 0, 0, 1)));
+        Assert.Equal("a\\nb", result.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 2)), result.NewState.Selection);
+    }
+
+    [Fact]
+    public void Bold_TogglesOnThenOffOverASelection()
+    {
+        var (engine, state) = Load("Hello world");
+        var selection = new Selection(Pos(state, 0, 0, 6), Pos(state, 0, 0, 11));
+        var on = engine.Run(state, InputType.FormatBold, selection);
+        Assert.Equal("Hello **world**", on.Markup());
+        var off = engine.Run(on.NewState, InputType.FormatBold, selection);
+        Assert.Equal("Hello world", off.Markup());
+    }
+
+    [Fact]
+    public void Bold_OverSeveralParagraphs_MarksEachPart()
+    {
+        var (engine, state) = Load("one\n\ntwo\n\nthree");
+        var result = engine.Run(state, InputType.FormatBold, new Selection(Pos(state, 2, 0, 2), Pos(state, 0, 0, 1)));
+        Assert.Equal("o**ne**\n\n**two**\n\n**th**ree", result.Markup());
+    }
+
+    [Fact]
+    public void Headings_ToggleEachLevel()
+    {
+        var (engine, state) = Load("Title");
+        var caret = Selection.Cursor(Pos(state, 0, 0, 0));
+        foreach (var (type, markup) in new[] { (InputType.FormatHeading1, "# "), (InputType.FormatHeading2, "## "), (InputType.FormatHeading3, "### ") })
+        {
+            state = engine.Run(state, type, caret).NewState;
+            Assert.Equal(markup + "Title", state.Markup());
+        }
+        Assert.Equal("Title", engine.Run(state, InputType.FormatHeading3, caret).Markup());
+    }
+
+    [Fact]
+    public void Lists_ToggleSeveralParagraphs_NumberingThemInOrder()
+    {
+        var (engine, state) = Load("a\n\nb\n\nc");
+        var selection = new Selection(Pos(state, 0, 0, 0), Pos(state, 2, 0, 1));
+        var numbered = engine.Run(state, InputType.FormatNumbered, selection);
+        Assert.Equal("1. a\n\n2. b\n\n3. c", numbered.Markup());
+        var bullets = engine.Run(numbered.NewState, InputType.FormatBullet, selection);
+        Assert.Equal("- a\n\n- b\n\n- c", bullets.Markup());
+        Assert.Equal("a\n\nb\n\nc", engine.Run(bullets.NewState, InputType.FormatBullet, selection).Markup());
+    }
+}
