@@ -90,7 +90,7 @@ namespace ALBELOR.RichDoc.Model
                             if (chIdx > 0)
                             {
                                 var prevChild = block.Children[chIdx - 1];
-                                yield return new DeleteBlockOp(prevChild.Id);
+                                yield return new DeleteInlineNodeOp(currentParagraphId, prevChild.Id);
                             }
                         }
                     }

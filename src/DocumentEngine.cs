@@ -216,10 +216,14 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         var newLookup = new Dictionary<uint, INode>(state.NodeLookup);
         var newParentLookup = new Dictionary<uint, uint>(state.ParentLookup);
 
-        // The text nodes on either side of the mention are not joined back together here, and
-        // annotation offsets are not shifted.
+        // The text nodes on either side of the mention are not joined back together here (the
+        // normalizer does that); annotations after it shift back by the one place the insert added.
+        var deleteOffset = GetAbsoluteOffsetInParagraph(paragraph, new NodePos(op.InlineNodeId));
         var newChildren = paragraph.Children.Where(c => c.Id != op.InlineNodeId).ToList();
-        var newParagraph = paragraph with { Children = newChildren };
+        var newAnnotations = paragraph.Annotations.Select(anno => anno with {
+            Start = new BlockCharPos(anno.Start.Offset > deleteOffset ? anno.Start.Offset - 1 : anno.Start.Offset),
+            End = new BlockCharPos(anno.End.Offset > deleteOffset ? anno.End.Offset - 1 : anno.End.Offset) }).ToList();
+        var newParagraph = paragraph with { Children = newChildren, Annotations = newAnnotations };
 
         newLookup.Remove(op.InlineNodeId);
         newParentLookup.Remove(op.InlineNodeId);
@@ -461,7 +465,7 @@ public class DocumentEngine(DocumentIdProvider idProvider)
             mergedTextNodeId = firstText.Id.Value;
 
             // WICHTIG: Lookups für den physikalisch gemergten Text-Node aktualisieren!
-            state.NodeLookup[lastText.Id.Value] = newChildren[^1];
+            state.NodeLookup[lastText.Id.Value] = mergedText;
         }
         else
         {

@@ -46,6 +46,45 @@ public class EditingTests
     }
 
     [Fact]
+    public void Backspace_AfterAMerge_EditsTheMergedText()
+    {
+        var (engine, state) = Load("Hello **bold** world @[u1](Ann) here");
+        var split = engine.Run(state, InputType.InsertParagraph, Selection.Cursor(Pos(state, 0, 0, 5)));
+        var merged = engine.Run(split.NewState, InputType.DeleteContentBackward, split.NewState.Selection);
+        var result = engine.Run(merged.NewState, InputType.DeleteContentBackward, merged.NewState.Selection);
+        Assert.Equal("Hell **bold** world @[u1](Ann) here", result.Markup());
+    }
+
+    [Fact]
+    public void Backspace_AfterAMention_DeletesItAndUndoBringsItBack()
+    {
+        var (engine, state) = Load("ab @[u1](Ann) **cd**");
+        var undo = new UndoManager();
+        var caret = Selection.Cursor(Pos(state, 0, 2, 0));
+        var result = engine.Run(state, InputType.DeleteContentBackward, caret);
+        undo.PushUndo(result.InverseOperations, caret);
+
+        Assert.Equal("ab  **cd**", result.Markup());
+        Assert.Single(((ParagraphNode)result.NewState.DocumentState.Document.RootNodes[0]).Children);
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 3)), result.NewState.Selection);
+        Assert.Equal("ab @[u1](Ann) **cd**", engine.EnactUndo(result.NewState, undo).Markup());
+    }
+
+    [Fact]
+    public void InsertedMention_ShiftsMarksAndItsUndoShiftsThemBack()
+    {
+        var (engine, state) = Load("ab **cd**");
+        var undo = new UndoManager();
+        var caret = Selection.Cursor(Pos(state, 0, 0, 2));
+        var mention = new MentionNode(new NodeId<Marker.Mention>(1000), "u", "U");
+        var result = engine.Run(state, InputType.InsertText, caret, "", new InsertInlineNodeOp(caret.Focus, mention));
+        undo.PushUndo(result.InverseOperations, caret);
+
+        Assert.Equal("ab@[u](U) **cd**", result.Markup());
+        Assert.Equal("ab **cd**", engine.EnactUndo(result.NewState, undo).Markup());
+    }
+
+    [Fact]
     public void ShiftEnter_InsertsALineBreak()
     {
         var (engine, state) = Load("ab");
