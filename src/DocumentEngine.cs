@@ -69,11 +69,10 @@ public class DocumentEngine(DocumentIdProvider idProvider)
             forwardOps.Add(op);
             state = ApplySingleOperation(state, op);
             // The selection is carried through each op so that it refers to positions in the state
-            // that op produced.
+            // that op produced, a merged-away node's positions included.
             selection = SelectionTransformer.TransformSelection(selection, op);
+            selection = PostOperationNormalizer.NormalizeSelection(selection, mergeNormalizationMap);
         }
-// WICHTIG: Direkt nach dem 'foreach'!
-        selection = PostOperationNormalizer.NormalizeSelection(selection, mergeNormalizationMap);
         // Normalisation runs once after all ops, using the merge map gathered across the whole
         // transaction.
         state = PostOperationNormalizer.Normalize(state, mergeNormalizationMap);

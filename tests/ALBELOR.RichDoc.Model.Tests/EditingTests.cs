@@ -19,6 +19,15 @@ public class EditingTests
     }
 
     [Fact]
+    public void Typing_OverParagraphs_LeavesTheCaretAfterTheText()
+    {
+        var state = DocumentBuilder.Build("[p:1] {t:2}ab▲cd\n[p:3] {t:4}efgh\n[p:5] {t:6}ij▼kl");
+        var result = new DocumentEngine(new DocumentIdProvider(100)).Run(state, InputType.InsertText, state.Selection, "X");
+        Assert.Equal("abXkl", result.Markup());
+        Assert.Equal(Selection.Cursor(new NodePos(2, 3)), result.NewState.Selection);
+    }
+
+    [Fact]
     public void Enter_SplitsTheParagraphAtTheCaret()
     {
         var (engine, state) = Load("- Hello **world**");
