@@ -417,9 +417,9 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         }
 
         var leftParagraph = paragraph with { Children = leftChildren, Annotations = leftAnnotations };
-        // The new paragraph uses the ParagraphNode constructor, so Type, Depth and Order are not
-        // taken from the left paragraph.
-        var rightParagraph = new ParagraphNode(new NodeId<Paragraph>(op.NewBlockId), rightChildren, rightAnnotations);
+        // Type, Depth and Order come from the op (Normal for Enter, the merged-away paragraph's for
+        // an undone merge), not from the left paragraph.
+        var rightParagraph = new ParagraphNode(new NodeId<Paragraph>(op.NewBlockId), rightChildren, rightAnnotations, op.NewType, op.NewDepth, op.NewOrder);
 
         var kids = state.Document.RootNodes.SelectMany(root => root.Id == parentParagraphId ? new BlockNode[] { leftParagraph, rightParagraph } : new BlockNode[] { root }).ToList();
 
@@ -588,7 +588,7 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         // Auch hier die finale Normalisierung erzwingen
         state = PostOperationNormalizer.Normalize(state, emptyMap);
 
-        undoManager.PushUndo(currentInverseOps, redoItem.OriginalSelection);
+        undoManager.PushUndo(currentInverseOps, currentState.Selection, clearRedo: false);
 
         return new EditorState(state, redoItem.OriginalSelection);
     }

@@ -23,7 +23,7 @@ namespace ALBELOR.RichDoc.Model
         }
     }
 
-    public readonly record struct SplitBlockOp(NodePos Pos, uint NewBlockId, uint NewInlineId) : IDocumentOperation
+    public readonly record struct SplitBlockOp(NodePos Pos, uint NewBlockId, uint NewInlineId, ParaType NewType = ParaType.Normal, int NewDepth = 0, int? NewOrder = null) : IDocumentOperation
     {
         public IDocumentOperation Invert(DocumentState snapshotBeforeOp)
         {
@@ -53,7 +53,7 @@ namespace ALBELOR.RichDoc.Model
             // Das erste Inline des Source-Blocks wird beim Invertieren zum Start des neuen Blocks
             uint newInlineId = sourceTop.Children[0].Id;
 
-            return new SplitBlockOp(splitPos, SourceBlockId, newInlineId);
+            return new SplitBlockOp(splitPos, SourceBlockId, newInlineId, sourceTop.Type, sourceTop.Depth, sourceTop.Order);
         }
     }
 

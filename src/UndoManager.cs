@@ -14,14 +14,14 @@ public class UndoManager
         _maxHistoryEfficiency = maxHistory;
     }
 
-    public void PushUndo(List<IDocumentOperation> inverseOps, Selection originalSelection)
+    public void PushUndo(List<IDocumentOperation> inverseOps, Selection originalSelection, bool clearRedo = true)
     {
         // Empty edits are not recorded, so they neither create an undo step nor clear redo.
         if (inverseOps == null || inverseOps.Count == 0) return;
 
         _undoStack.Push(new UndoItem(inverseOps, originalSelection));
         // Pushing redo does not clear undo; only a fresh undo entry discards redo history.
-        _redoStack.Clear(); // Any new edit invalidates Redo history
+        if (clearRedo) _redoStack.Clear(); // Any new edit invalidates Redo history; a redo is no new edit
     }
 
     public bool TryPopUndo(out UndoItem undoItem) => _undoStack.TryPop(out undoItem!);

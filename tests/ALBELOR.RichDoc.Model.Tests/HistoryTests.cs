@@ -20,6 +20,47 @@ public class HistoryTests
     }
 
     [Fact]
+    public void SeveralUndos_AreAllRedone()
+    {
+        var (engine, state) = Load("Hello");
+        var undo = new UndoManager();
+        var steps = new List<EditorState> { state with { Selection = Selection.Cursor(Pos(state, 0, 0, 5)) } };
+        foreach (var (type, data) in new[] { (InputType.InsertText, " you"), (InputType.InsertParagraph, ""), (InputType.InsertText, "there") })
+        {
+            var result = engine.Run(steps[^1], type, steps[^1].Selection, data);
+            undo.PushUndo(result.InverseOperations, steps[^1].Selection);
+            steps.Add(result.NewState);
+        }
+
+        state = steps[^1];
+        for (int i = 2; i >= 0; i--)
+        {
+            state = engine.EnactUndo(state, undo);
+            Assert.Equal((steps[i].Markup(), steps[i].Selection), (state.Markup(), state.Selection));
+        }
+        for (int i = 1; i <= 3; i++)
+        {
+            state = engine.EnactRedo(state, undo);
+            Assert.Equal((steps[i].Markup(), steps[i].Selection), (state.Markup(), state.Selection));
+        }
+        state = engine.EnactUndo(state, undo);
+        Assert.Equal((steps[2].Markup(), steps[2].Selection), (state.Markup(), state.Selection));
+    }
+
+    [Fact]
+    public void UndoOfAMerge_RestoresTheParagraphType()
+    {
+        var (engine, state) = Load("# Title\n\n- item one");
+        var undo = new UndoManager();
+        var caret = Selection.Cursor(Pos(state, 1, 0, 0));
+        var result = engine.Run(state, InputType.DeleteContentBackward, caret);
+        undo.PushUndo(result.InverseOperations, caret);
+
+        Assert.Equal("# Titleitem one", result.Markup());
+        Assert.Equal("# Title\n\n- item one", engine.EnactUndo(result.NewState, undo).Markup());
+    }
+
+    [Fact]
     public void SelectionChange_IsUndoable()
     {
         var (engine, state) = Load("Hello");
