@@ -467,22 +467,18 @@ public static class DocumentMarkdownSerializer
             if (lastBrace >= 0) inner = inner.Substring(0, lastBrace);
             inner = inner.Trim();
 
+            var (objectType, payload) = ParseObjectBody(inner);
+            return new BlockObjectNode(_id.GenerateId<Marker.BlockObject>(), objectType, payload);
+        }
+
+        /// <summary>Splits "TYPE k="v" …" of a block or inline object into its type and payload.</summary>
+        private static (string ObjectType, System.Collections.Generic.Dictionary<string, string> Payload) ParseObjectBody(string inner)
+        {
             // first token is objectType
             var spaceIdx = inner.IndexOf(' ');
-            string objectType;
-            System.Collections.Generic.Dictionary<string, string>? payload;
             if (spaceIdx >= 0)
-            {
-                objectType = inner.Substring(0, spaceIdx);
-                payload = ParseKeyValues(inner.Substring(spaceIdx + 1));
-            }
-            else
-            {
-                objectType = inner;
-                payload = new System.Collections.Generic.Dictionary<string, string>();
-            }
-
-            return new BlockObjectNode(_id.GenerateId<Marker.BlockObject>(), objectType, payload);
+                return (inner.Substring(0, spaceIdx), ParseKeyValues(inner.Substring(spaceIdx + 1)));
+            return (inner, new System.Collections.Generic.Dictionary<string, string>());
         }
 
         private BlockNode? ParseImageBlock(string line)
@@ -543,9 +539,10 @@ public static class DocumentMarkdownSerializer
             foreach (var line in lines)
             {
                 // A line counts as a trailing annotation when it starts with '{' and the next
-                // character is not whitespace. A body line that happens to look like this is taken
-                // as an annotation, and ParseAnnotationMeta drops it if it doesn't parse.
-                if (line.StartsWith('{') && line.Length > 1 && !char.IsWhiteSpace(line[1]))
+                // character is not whitespace, unless it opens with an inline object. A body line
+                // that happens to look like this is taken as an annotation, and
+                // ParseAnnotationMeta drops it if it doesn't parse.
+                if (line.StartsWith('{') && line.Length > 1 && !char.IsWhiteSpace(line[1]) && !line.StartsWith("{inlineObject "))
                 {
                     bannLines.Add(line);
                 }
@@ -710,6 +707,23 @@ public static class DocumentMarkdownSerializer
                         specialNodes[flatText.Length - 1] = new MentionNode(
                             _id.GenerateId<Marker.Mention>(), userId, dnBuilder.ToString());
                     }
+                    continue;
+                }
+
+                // Inline object: {inlineObject type k="v" …}, closed by the first '}' outside quotes
+                if (c == '{' && mlText.AsSpan(i).StartsWith("{inlineObject "))
+                {
+                    int start = i + "{inlineObject ".Length, close = start;
+                    for (bool quoted = false; close < mlText.Length && (quoted || mlText[close] != '}'); close++)
+                    {
+                        if (mlText[close] == '\\') close++;
+                        else if (mlText[close] == '"') quoted = !quoted;
+                    }
+                    var (objectType, payload) = ParseObjectBody(mlText.Substring(start, Math.Min(close, mlText.Length) - start).Trim());
+                    flatText.Append('￼');
+                    specialNodes[flatText.Length - 1] = new InlineObjectNode(
+                        _id.GenerateId<Marker.InlineObject>(), objectType, payload);
+                    i = close + 1; // consume }
                     continue;
                 }
 

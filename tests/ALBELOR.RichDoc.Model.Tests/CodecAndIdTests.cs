@@ -29,6 +29,23 @@ public class CodecAndIdTests
         Assert.Equal(2, ((TableBlockNode)doc.RootNodes[5]).Rows[0].Cells.Count);
     }
 
+    [Theory]
+    [InlineData("see ", "see {inlineObject chart k=\"v\"} end")]
+    [InlineData("", "{inlineObject chart k=\"v\"} end")]
+    public void InlineObjects_RoundTrip(string before, string markup)
+    {
+        var children = new List<InlineNode> { new InlineObjectNode(new NodeId<InlineObject>(2), "chart", new() { ["k"] = "v" }), new TextNode(new NodeId<Text>(3), " end") };
+        if (before != "") children.Insert(0, new TextNode(new NodeId<Text>(1), before));
+        var written = DocumentMarkdownSerializer.Serialize(new Document([new ParagraphNode(new NodeId<Paragraph>(4), children, [])]));
+        Assert.Equal(markup, written);
+
+        var read = (ParagraphNode)DocumentMarkdownSerializer.Deserialize(written).RootNodes.Single();
+        var obj = Assert.IsType<InlineObjectNode>(read.Children[children.Count - 2]);
+        Assert.Equal(("chart", "v"), (obj.ObjectType, obj.Payload["k"]));
+        Assert.Equal(children.Count, read.Children.Count);
+        Assert.Equal(markup, DocumentMarkdownSerializer.Serialize(new Document([read])));
+    }
+
     [Fact]
     public void FromDocumentAndFindHighestId_ReachIntoTables()
     {
