@@ -617,12 +617,13 @@ public class DocumentEngine(DocumentIdProvider idProvider)
     }
 
     /// <summary>
-    /// Mentions take one character slot; any other inline type counts as zero.
+    /// Mentions, inline images and inline objects take one character slot each, as the U+FFFC
+    /// sentinel does in the markup codec's flat text.
     /// </summary>
     public static int GetInlineNodeLength(InlineNode child) => child switch
     {
         TextNode t => t.Value.Length,
         MentionNode _ => 1,
-        _ => 0
+        _ => 1
     };
 }

@@ -28,6 +28,14 @@ public class EditingTests
     }
 
     [Fact]
+    public void Typing_AfterAnInlineImage_KeepsTheMarksOnTheirCharacters()
+    {
+        var (engine, state) = Load("ab ![](x) **cd**");
+        var result = engine.Run(state, InputType.InsertText, Selection.Cursor(Pos(state, 0, 2, 2)), "X");
+        Assert.Equal("ab ![](x) **cXd**", result.Markup());
+    }
+
+    [Fact]
     public void Enter_SplitsTheParagraphAtTheCaret()
     {
         var (engine, state) = Load("- Hello **world**");
