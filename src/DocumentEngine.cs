@@ -159,9 +159,9 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         var afterText = textNode.Value.Substring(op.Pos.Offset);
 
         var leftTextNode = textNode with { Value = beforeText };
-        // The right half gets a fresh id, while the left half keeps the original id, so positions
-        // before the split stay valid.
-        var rightTextNode = new TextNode(new NodeId<Text>(_idProvider.NextRawId()), afterText);
+        // The right half gets the op's id or a fresh one, while the left half keeps the original
+        // id, so positions before the split stay valid.
+        var rightTextNode = new TextNode(new NodeId<Text>(op.NewInlineId ?? _idProvider.NextRawId()), afterText);
 
         // Erstellt den Raum für den MentionNode physisch im AST!
         var childIndex = paragraph.Children.FindIndex(c => c.Id == op.Pos.NodeId);

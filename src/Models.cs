@@ -100,7 +100,7 @@ namespace ALBELOR.RichDoc.Model
         }
     }
 
-    public readonly record struct InsertInlineNodeOp(NodePos Pos, InlineNode InlineNode) : IDocumentOperation
+    public readonly record struct InsertInlineNodeOp(NodePos Pos, InlineNode InlineNode, uint? NewInlineId = null) : IDocumentOperation
     {
         public IDocumentOperation Invert(DocumentState snapshotBeforeOp)
         {
@@ -138,7 +138,9 @@ namespace ALBELOR.RichDoc.Model
                 insertPos = new NodePos(InlineNodeId, 0);
             }
 
-            return new InsertInlineNodeOp(insertPos, inline);
+            // The text after the inline keeps its id when the inverse splits it off again, so later
+            // redone steps still find it.
+            return new InsertInlineNodeOp(insertPos, inline, (para.Children.ElementAtOrDefault(index + 1) as TextNode)?.Id.Value);
         }
     }
 }

@@ -48,6 +48,24 @@ public class HistoryTests
     }
 
     [Fact]
+    public void RedoOfAnInsertedMention_LetsLaterStepsFindTheTextAfterIt()
+    {
+        var (engine, state) = Load("abcd");
+        var undo = new UndoManager();
+        var caret = Selection.Cursor(Pos(state, 0, 0, 2));
+        var mention = new MentionNode(new NodeId<Marker.Mention>(1000), "u", "U");
+        var inserted = engine.Run(state, InputType.InsertText, caret, "", new InsertInlineNodeOp(caret.Focus, mention));
+        undo.PushUndo(inserted.InverseOperations, caret);
+        var afterMention = Selection.Cursor(Pos(inserted.NewState, 0, 2, 1));
+        var typed = engine.Run(inserted.NewState, InputType.InsertText, afterMention, "X");
+        undo.PushUndo(typed.InverseOperations, afterMention);
+
+        state = engine.EnactUndo(engine.EnactUndo(typed.NewState, undo), undo);
+        Assert.Equal("abcd", state.Markup());
+        Assert.Equal("ab@[u](U)cXd", engine.EnactRedo(engine.EnactRedo(state, undo), undo).Markup());
+    }
+
+    [Fact]
     public void UndoOfAMerge_RestoresTheParagraphType()
     {
         var (engine, state) = Load("# Title\n\n- item one");
