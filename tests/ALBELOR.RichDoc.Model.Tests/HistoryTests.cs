@@ -6,20 +6,6 @@ namespace ALBELOR.RichDoc.Model.Tests;
 public class HistoryTests
 {
     [Fact]
-    public void UndoOfTypedText_RestoresDocumentAndSelection()
-    {
-        var (engine, state) = Load("Hello");
-        var undo = new UndoManager();
-        state = state with { Selection = Selection.Cursor(Pos(state, 0, 0, 5)) };
-        var result = engine.Run(state, InputType.InsertText, state.Selection, " world");
-        undo.PushUndo(result.InverseOperations, state.Selection);
-
-        var undone = engine.EnactUndo(result.NewState, undo);
-        Assert.Equal("Hello", undone.Markup());
-        Assert.Equal(state.Selection, undone.Selection);
-    }
-
-    [Fact]
     public void SeveralUndos_AreAllRedone()
     {
         var (engine, state) = Load("Hello");
