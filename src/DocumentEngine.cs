@@ -623,7 +623,6 @@ public class DocumentEngine(DocumentIdProvider idProvider)
     public static int GetInlineNodeLength(InlineNode child) => child switch
     {
         TextNode t => t.Value.Length,
-        MentionNode _ => 1,
         _ => 1
     };
 }
