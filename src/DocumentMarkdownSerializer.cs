@@ -127,8 +127,12 @@ public static class DocumentMarkdownSerializer
         {
             // Annotations with a null or empty type are dropped and never serialized.
             if (string.IsNullOrEmpty(ann.Type)) continue;
+            // A zero-length inline mark covers no character and is not written: its close would
+            // come before its open and leave it open to the end of the paragraph.
             if (InlineAnnotationTypes.Contains(ann.Type))
-                inlineAnns.Add(ann);
+            {
+                if (ann.Start.Offset != ann.End.Offset) inlineAnns.Add(ann);
+            }
             else
                 blockAnns.Add(ann);
         }
@@ -161,22 +165,36 @@ public static class DocumentMarkdownSerializer
             // close markers
             if (closes.TryGetValue(i, out var closingList))
             {
-                // Closing annotations are emitted innermost first, by descending stack position,
-                // so markers nest properly. An annotation that is no longer on the stack has an
-                // index of -1, sorts last and is skipped by the Remove check below.
-                closingList.Sort((a, b) => stack.IndexOf(b).CompareTo(stack.IndexOf(a)));
-                foreach (var ann in closingList)
+                // A mark that ends where another of its type starts runs on into it, as "*ab**cd*"
+                // would read as bold inside italic.
+                if (opens.TryGetValue(i, out var startingHere))
+                    foreach (var ann in closingList.Where(stack.Contains).ToList())
+                        if (startingHere.FirstOrDefault(o => o.Type == ann.Type) is { } next)
+                        {
+                            stack[stack.IndexOf(ann)] = next;
+                            closingList.Remove(ann);
+                            startingHere.Remove(next);
+                        }
+                // Everything from the lowest closing mark up is closed, innermost first, and the
+                // marks among them that go on past i are opened again, so the markers nest: the
+                // reader closes a marker only when it is on top.
+                int low = closingList.Select(a => stack.IndexOf(a)).Where(at => at >= 0).DefaultIfEmpty(stack.Count).Min();
+                var reopened = stack.Skip(low).Where(a => !closingList.Contains(a)).ToList();
+                for (int k = stack.Count - 1; k >= low; k--)
+                    mlBuilder.Append(CloseMarker(stack[k].Type));
+                stack.RemoveRange(low, stack.Count - low);
+                foreach (var ann in reopened)
                 {
-                    if (stack.Remove(ann))
-                        mlBuilder.Append(CloseMarker(ann.Type));
+                    stack.Add(ann);
+                    mlBuilder.Append(OpenMarker(ann.Type));
                 }
             }
             // open markers
             if (opens.TryGetValue(i, out var openingList))
             {
-                // Every entry in this list shares the same start offset, so this sort leaves their
-                // order as it was.
-                openingList.Sort((a, b) => a.Start.Offset.CompareTo(b.Start.Offset));
+                // Every entry in this list shares the same start offset, so the one that ends last
+                // opens first and the markers nest.
+                openingList.Sort((a, b) => b.End.Offset.CompareTo(a.End.Offset));
                 foreach (var ann in openingList)
                 {
                     stack.Add(ann);
@@ -227,6 +245,13 @@ public static class DocumentMarkdownSerializer
         // the blank-line separator. This can shorten the flat text compared with the annotation
         // offsets.
         var body = mlBuilder.ToString().TrimEnd();
+        // A normal paragraph whose text would read as a list, heading or table prefix has its first
+        // character escaped; an empty one is written as "{}", an empty line annotation the reader
+        // drops, since an empty line would end the block.
+        if (p.Type == ParaType.Normal && System.Text.RegularExpressions.Regex.IsMatch(body, @"^(#{1,6} | *(- |\d+\. )|\|$)"))
+            body = "\\" + body;
+        if (p.Type == ParaType.Normal && body.Length == 0)
+            body = "{}";
 
         // emit prefix + body (trailing whitespace is trimmed to satisfy the blank-line separator)
         sb.Append(SerializePrefix(p));
@@ -304,14 +329,16 @@ public static class DocumentMarkdownSerializer
     }
 
     /// <summary>
-    /// Values go inside double quotes, so only the backslash and the quote are escaped here.
+    /// Values go inside double quotes, so only the backslash, the quote and the newline, which
+    /// would end the line, are escaped here.
     /// </summary>
     private static string EscapeTextValue(string value)
     {
         if (string.IsNullOrEmpty(value)) return value;
         var escaped = value
             .Replace("\\", "\\\\")
-            .Replace("\"", "\\\"");
+            .Replace("\"", "\\\"")
+            .Replace("\n", "\\n");
         return escaped;
     }
 
@@ -441,8 +468,9 @@ public static class DocumentMarkdownSerializer
                 return ParseBlockObject(lines[0]);
             }
 
-            // Image block: single line starting with ![ containing ](
-            if (lines.Count == 1 && lines[0].StartsWith("![") && lines[0].Contains("]("))
+            // Image block: single line that is one whole ![alt](url); a paragraph that only starts
+            // with an inline image goes on past its ')'
+            if (lines.Count == 1 && System.Text.RegularExpressions.Regex.IsMatch(lines[0], @"^!\[(\\.|[^\\\]])*\]\((\\.|[^\\)])*\)$"))
             {
                 return ParseImageBlock(lines[0]);
             }
@@ -597,15 +625,27 @@ public static class DocumentMarkdownSerializer
                 {
                     bool isDouble = i + 1 < mlText.Length && mlText[i + 1] == '*';
 
-                    // When italic is open, "**" is read as the italic close followed by a fresh
-                    // "*". Only one character is consumed, so "***" and similar runs close italic
-                    // first and then open bold.
-                    if (isDouble && openStack.Count > 0 && openStack.Peek().Type == ItalicType)
+                    // When italic is open, a lone "**" (no third '*') is bold: it opens inside the
+                    // italic, or closes a bold that "***" opened at the italic's own offset, which
+                    // the writer does when the italic is the longer. Otherwise "**" is read as the
+                    // italic close followed by a fresh "*": only one character is consumed, so
+                    // "***" and similar runs close italic first and then close or open bold.
+                    bool loneDouble = isDouble && mlText.ElementAtOrDefault(i + 2) != '*';
+                    if (loneDouble && openStack.Count > 1 && openStack.Peek().Type == ItalicType
+                        && openStack.ElementAt(1) == (BoldType, openStack.Peek().StartOffset))
+                    {
+                        var italic = openStack.Pop();
+                        ToggleAnnotation(BoldType, flatText.Length, openStack, inlines);
+                        openStack.Push(italic);
+                        i += 2;
+                    }
+                    else if (isDouble && openStack.Count > 0 && openStack.Peek().Type == ItalicType
+                        && (!loneDouble || openStack.Any(o => o.Type == BoldType)))
                     {
                         ToggleAnnotation(ItalicType, flatText.Length, openStack, inlines);
                         i++;
                     }
-                    else if (isDouble && (openStack.Count == 0 || openStack.Peek().Type != ItalicType))
+                    else if (isDouble)
                     {
                         ToggleAnnotation(BoldType, flatText.Length, openStack, inlines);
                         i += 2;
@@ -823,9 +863,9 @@ public static class DocumentMarkdownSerializer
                     children.Add(new TextNode(_id.GenerateId<Marker.Text>(), text));
             }
 
-            // With no special nodes and non-empty text, the tail branch above has already added
-            // the text, so this only applies when that branch added nothing.
-            if (children.Count == 0 && flatText.Length > 0)
+            // An empty paragraph gets one empty text node, so a caret has a place in it and a merge
+            // into it has a text to join.
+            if (children.Count == 0)
                 children.Add(new TextNode(_id.GenerateId<Marker.Text>(), flatText));
 
             return children;
@@ -858,10 +898,10 @@ public static class DocumentMarkdownSerializer
             while (d < rest.Length && char.IsDigit(rest[d])) d++;
             if (d > 0 && d < rest.Length && rest[d] == '.' && d + 1 < rest.Length && rest[d + 1] == ' ')
             {
-                // A run of digits too long for an int makes int.Parse throw. char.IsDigit also
-                // accepts non-ASCII digits, which int.Parse rejects.
-                int order = int.Parse(rest.Substring(0, d));
-                return (ParaType.Numbered, k / 2, order, rest.Substring(d + 2));
+                // A run of digits too long for an int, or of non-ASCII digits that char.IsDigit
+                // accepts, is no number and the line stays normal text.
+                if (int.TryParse(rest.Substring(0, d), out int order))
+                    return (ParaType.Numbered, k / 2, order, rest.Substring(d + 2));
             }
 
             return (ParaType.Normal, 0, null, line);
@@ -956,7 +996,7 @@ public static class DocumentMarkdownSerializer
                     {
                         if (input[i] == '\\' && i + 1 < input.Length)
                         {
-                            valBuilder.Append(input[i + 1]);
+                            valBuilder.Append(input[i + 1] == 'n' ? '\n' : input[i + 1]);
                             i += 2;
                         }
                         else

@@ -12,7 +12,8 @@ public class CodecAndIdTests
             + "- *it* **bold** __under__ @[u1](Ann) ![](pic.png)\n{comment 0-2 by=\"Ann\"}\n\n"
             + "  3. nested\n\n"
             + "![alt](img.png)\n\n"
-            + "{blockObject chart k=\"v\"}\n\n"
+            + "{blockObject chart k=\"v\" note=\"a\\nb\"}\n\n"
+            + "![](pic.png) caption\n\n\\- not a list\n\n{}\n\n"
             + "|\n| a | b |\n";
         var doc = DocumentMarkdownSerializer.Deserialize(markup);
 
@@ -25,9 +26,32 @@ public class CodecAndIdTests
         var nested = (ParagraphNode)doc.RootNodes[2];
         Assert.Equal((ParaType.Numbered, 1, (int?)3), (nested.Type, nested.Depth, nested.Order));
         Assert.IsType<ImageBlockNode>(doc.RootNodes[3]);
-        Assert.Equal("v", ((BlockObjectNode)doc.RootNodes[4]).Payload["k"]);
-        Assert.Equal(2, ((TableBlockNode)doc.RootNodes[5]).Rows[0].Cells.Count);
+        Assert.Equal("a\nb", ((BlockObjectNode)doc.RootNodes[4]).Payload["note"]);
+        Assert.IsType<ImageInlineNode>(((ParagraphNode)doc.RootNodes[5]).Children[0]);
+        Assert.Equal((ParaType.Normal, "- not a list"), (((ParagraphNode)doc.RootNodes[6]).Type, ((TextNode)((ParagraphNode)doc.RootNodes[6]).Children[0]).Value));
+        Assert.Equal("", ((TextNode)((ParagraphNode)doc.RootNodes[7]).Children.Single()).Value);
+        Assert.Equal(2, ((TableBlockNode)doc.RootNodes[8]).Rows[0].Cells.Count);
+        Assert.Equal(ParaType.Normal, ((ParagraphNode)DocumentMarkdownSerializer.Deserialize("99999999999. x").RootNodes[0]).Type);
     }
+
+    [Theory]
+    [InlineData("bold 0 5, italic 3 8", 3)]       // crossing marks: the italic is cut at 5
+    [InlineData("bold 0 3, underline 0 6", 2)]    // same start, the shorter listed first
+    [InlineData("italic 0 6, bold 0 3", 2)]       // same start, "***" opening italic first
+    [InlineData("italic 0 8, bold 2 4", 2)]       // bold inside italic
+    [InlineData("italic 0 2, italic 2 4", 1)]     // touching marks of one type run on
+    [InlineData("bold 2 2, italic 4 6", 1)]       // a zero-length mark covers nothing
+    public void InlineMarks_ReadBackOverTheSameCharacters(string marks, int readBack)
+    {
+        var annotations = marks.Split(", ").Select(m => m.Split(' ')).Select(m => new Annotation(m[0], new BlockCharPos(int.Parse(m[1])), new BlockCharPos(int.Parse(m[2])))).ToList();
+        var written = DocumentMarkdownSerializer.Serialize(new Document([new ParagraphNode(new NodeId<Paragraph>(1), [new TextNode(new NodeId<Text>(2), "abcdefgh")], annotations)]));
+
+        var read = (ParagraphNode)DocumentMarkdownSerializer.Deserialize(written).RootNodes.Single();
+        Assert.Equal((Covered(annotations), readBack), (Covered(read.Annotations), read.Annotations.Count));
+    }
+
+    private static string Covered(List<Annotation> marks) => string.Join(" ", marks
+        .SelectMany(a => Enumerable.Range(a.Start.Offset, a.End.Offset - a.Start.Offset).Select(i => $"{a.Type}{i}")).Distinct().Order());
 
     [Theory]
     [InlineData("see ", "see {inlineObject chart k=\"v\"} end")]
