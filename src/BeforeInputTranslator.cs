@@ -71,10 +71,11 @@ namespace ALBELOR.RichDoc.Model
                         if (currentPos.Offset == 0 && block.Children.First().Id == currentPos.NodeId)
                         {
                             int idx = state.Document.RootNodes.FindIndex(n => n.Id == currentParagraphId);
-                            if (idx > 0)
+                            // After an image, object or table block there is no paragraph to merge
+                            // into, as before the first block.
+                            if (idx > 0 && state.Document.RootNodes[idx - 1] is ParagraphNode prevBlock)
                             {
-                                var prevBlock = state.Document.RootNodes[idx - 1];
-                                yield return new MergeBlocksOp(currentParagraphId, prevBlock.Id);
+                                yield return new MergeBlocksOp(currentParagraphId, prevBlock.Id.Value);
                             }
                         }
                         else if (currentPos.Offset > 0)
@@ -84,13 +85,15 @@ namespace ALBELOR.RichDoc.Model
                         }
                         else
                         {
-                            // At offset 0 in a child other than the first, the whole previous
-                            // child is deleted instead of one character.
+                            // At offset 0 in a child other than the first, the last character of a
+                            // previous text is deleted, or a previous inline node as a whole.
                             int chIdx = block.Children.FindIndex(c => c.Id == currentPos.NodeId);
                             if (chIdx > 0)
                             {
                                 var prevChild = block.Children[chIdx - 1];
-                                yield return new DeleteInlineNodeOp(currentParagraphId, prevChild.Id);
+                                yield return prevChild is TextNode prevText
+                                    ? new DeleteTextOp(new NodePos(prevText.Id.Value, prevText.Value.Length - 1), 1)
+                                    : new DeleteInlineNodeOp(currentParagraphId, prevChild.Id);
                             }
                         }
                     }
@@ -267,6 +270,9 @@ namespace ALBELOR.RichDoc.Model
 
             uint startBlockId = state.ParentLookup[start.NodeId];
             uint endBlockId = state.ParentLookup[end.NodeId];
+            var startPara = (ParagraphNode)state.NodeLookup[startBlockId];
+            var endPara = (ParagraphNode)state.NodeLookup[endBlockId];
+            int startChild = startPara.Children.FindIndex(c => c.Id == start.NodeId);
 
             // Löschen des Restes im Start-Knoten
             var startTextLen = ((TextNode)state.NodeLookup[start.NodeId]).Value.Length;
@@ -279,6 +285,11 @@ namespace ALBELOR.RichDoc.Model
             // Dazwischenliegende Absätze komplett entfernen
             if (startBlockId != endBlockId)
             {
+                // The end block's children before the end node go before the merge, so that its
+                // first child is text by then.
+                foreach (var op in DeleteWholeChildren(endPara, 0, endPara.Children.FindIndex(c => c.Id == end.NodeId)))
+                    yield return op;
+
                 int pStart = state.Document.RootNodes.FindIndex(n => n.Id == startBlockId);
                 int pEnd = state.Document.RootNodes.FindIndex(n => n.Id == endBlockId);
 
@@ -291,6 +302,30 @@ namespace ALBELOR.RichDoc.Model
 
                 // End-Absatz an den Start-Absatz anhängen
                 yield return new MergeBlocksOp(endBlockId, startBlockId);
+            }
+
+            // The start block's children after the start node, up to the end node in the same
+            // block, go after the merge, so that its inverse splits where the block ended.
+            int endChild = startBlockId == endBlockId ? startPara.Children.FindIndex(c => c.Id == end.NodeId) : startPara.Children.Count;
+            foreach (var op in DeleteWholeChildren(startPara, startChild + 1, endChild))
+                yield return op;
+        }
+
+        /// <summary>
+        /// Deletes the children from index <paramref name="from"/> up to, not including, <paramref name="to"/>,
+        /// right to left: texts are emptied and left to the normalizer, and other inline nodes are
+        /// removed while a text still follows them, which their inverse needs to put them back.
+        /// </summary>
+        private static IEnumerable<IDocumentOperation> DeleteWholeChildren(ParagraphNode paragraph, int from, int to)
+        {
+            for (int i = to - 1; i >= from; i--)
+            {
+                if (paragraph.Children[i] is TextNode text)
+                {
+                    if (text.Value.Length > 0) yield return new DeleteTextOp(new NodePos(text.Id.Value), text.Value.Length);
+                }
+                else
+                    yield return new DeleteInlineNodeOp(paragraph.Id.Value, paragraph.Children[i].Id);
             }
         }
 

@@ -166,7 +166,10 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         // Erstellt den Raum für den MentionNode physisch im AST!
         var childIndex = paragraph.Children.FindIndex(c => c.Id == op.Pos.NodeId);
         var newChildren = paragraph.Children.Take(childIndex).ToList();
-        newChildren.Add(leftTextNode);
+        // An op that names the split node itself (an undone delete with no text before the inline)
+        // puts the inline straight before that node, which keeps its id and text.
+        if (op.NewInlineId != textNode.Id.Value)
+            newChildren.Add(leftTextNode);
         newChildren.Add(op.InlineNode);
         newChildren.Add(rightTextNode);
         newChildren.AddRange(paragraph.Children.Skip(childIndex + 1));
@@ -316,7 +319,7 @@ public class DocumentEngine(DocumentIdProvider idProvider)
             return changed ? anno with { Start = s, End = e } : anno;
         }).ToList();
 
-        var newParagraph = paragraph with { Children = newChildren, Annotations = newAnnotations };
+        var newParagraph = paragraph with { Children = newChildren, Annotations = op.Annotations ?? newAnnotations };
         var kids = state.Document.RootNodes.Select(root => root.Id == parentParagraphId ? newParagraph : root).ToList();
 
         var newLookup = new Dictionary<uint, INode>(state.NodeLookup) { [textNode.Id.Value] = newTextNode, [parentParagraphId] = newParagraph };
@@ -379,7 +382,10 @@ public class DocumentEngine(DocumentIdProvider idProvider)
 
         var splitIndex = paragraph.Children.FindIndex(c => c.Id == op.Pos.NodeId);
         var leftChildren = paragraph.Children.Take(splitIndex).ToList();
-        leftChildren.Add(leftTextNode);
+        // An op that names the split node itself (an undone merge after an inline node) moves that
+        // node on whole, with its id.
+        if (op.NewInlineId != textNode.Id.Value)
+            leftChildren.Add(leftTextNode);
 
         var rightChildren = new List<InlineNode> { rightTextNode };
         rightChildren.AddRange(paragraph.Children.Skip(splitIndex + 1));

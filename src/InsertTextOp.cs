@@ -1,6 +1,10 @@
 namespace ALBELOR.RichDoc.Model;
 
-public readonly record struct InsertTextOp(NodePos Pos, string Value)
+/// <summary>
+/// Annotations, when set (the inverse of a delete), replace the paragraph's marks instead of being
+/// shifted past the inserted text.
+/// </summary>
+public readonly record struct InsertTextOp(NodePos Pos, string Value, List<Annotation>? Annotations = null)
     : IDocumentOperation
 {
     /// <summary>

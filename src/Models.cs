@@ -16,10 +16,11 @@ namespace ALBELOR.RichDoc.Model
                 throw new InvalidOperationException($"Invertierung fehlgeschlagen: TextNode {Pos.NodeId} existiert im Snapshot nicht.");
 
             // Substring throws if Offset plus Length runs past the node's text. Example: Value
-            // "hello", Offset 1, Length 3 restores "ell".
+            // "hello", Offset 1, Length 3 restores "ell". The paragraph's marks go with it, since the
+            // delete shrinks or drops those over the text.
             var deletedText = tn.Value.Substring(Pos.Offset, Length);
 
-            return new InsertTextOp(Pos, deletedText);
+            return new InsertTextOp(Pos, deletedText, ((ParagraphNode)snapshotBeforeOp.NodeLookup[snapshotBeforeOp.ParentLookup[Pos.NodeId]]).Annotations);
         }
     }
 
@@ -44,11 +45,11 @@ namespace ALBELOR.RichDoc.Model
             // Ermittle das letzte Inline-Element des Targets, um den Splitpunkt zu bestimmen
             var lastInline = targetTop.Children[targetTop.Children.Count - 1];
             int offset = 0;
-            // A non-text last inline gives offset 0, so the split position points at that element
-            // itself.
             if (lastInline is TextNode tn) offset = tn.Value.Length;
 
-            var splitPos = new NodePos(lastInline.Id, offset);
+            // After a non-text last inline the texts were not joined, so the split goes before the
+            // source's first child, which moves back whole to the new block.
+            var splitPos = lastInline is TextNode ? new NodePos(lastInline.Id, offset) : new NodePos(sourceTop.Children[0].Id, 0);
 
             // Das erste Inline des Source-Blocks wird beim Invertieren zum Start des neuen Blocks
             uint newInlineId = sourceTop.Children[0].Id;
@@ -124,6 +125,10 @@ namespace ALBELOR.RichDoc.Model
 
             int index = para.Children.FindIndex(c => c.Id == inlineId);
 
+            // The text after the inline keeps its id when the inverse splits it off again, so later
+            // redone steps still find it.
+            var nextTextId = (para.Children.ElementAtOrDefault(index + 1) as TextNode)?.Id.Value;
+
             NodePos insertPos;
             // When a text node comes right before the deleted inline, the reinsert position is the
             // end of that text, e.g. text "abc" gives offset 3.
@@ -133,14 +138,13 @@ namespace ALBELOR.RichDoc.Model
             }
             else
             {
-                // With no preceding text node, the position refers to the deleted node's own id at
-                // offset 0.
-                insertPos = new NodePos(InlineNodeId, 0);
+                // With no preceding text node, the position is the start of the text after it, and
+                // naming that text as the new inline id puts the node straight before it; with
+                // neither, the position refers to the deleted node's own id at offset 0.
+                insertPos = new NodePos(nextTextId ?? InlineNodeId, 0);
             }
 
-            // The text after the inline keeps its id when the inverse splits it off again, so later
-            // redone steps still find it.
-            return new InsertInlineNodeOp(insertPos, inline, (para.Children.ElementAtOrDefault(index + 1) as TextNode)?.Id.Value);
+            return new InsertInlineNodeOp(insertPos, inline, nextTextId);
         }
     }
 }

@@ -30,10 +30,13 @@ public static class PostOperationNormalizer
             {
                 if (child is TextNode tn)
                 {
-                    // 1. Drop empty text nodes unless it's the only child (to preserve caret position anchor)
-                    if (tn.Value == "" && p.Children.Count > 1)
+                    // 1. Drop empty text nodes into the text before them, mapping their positions to
+                    // its end; one that starts a run of text stays (to preserve caret position anchor)
+                    // and the texts after it merge into it.
+                    if (tn.Value == "" && p.Children.Count > 1 && lastTextNode != null)
                     {
                         removedInlineIds.Add(tn.Id.Value);
+                        normalizationMapping[tn.Id.Value] = (lastTextNode.Id.Value, lastTextNode.Value.Length);
                         paraModified = true;
                         continue;
                     }
@@ -52,8 +55,6 @@ public static class PostOperationNormalizer
                         newNodeLookup[updatedLast.Id.Value] = updatedLast;
 
                         removedInlineIds.Add(tn.Id.Value);
-                        // Only merges write to the mapping; dropped empty nodes get no entry, so
-                        // positions inside them are left pointing at a removed id.
                         normalizationMapping[tn.Id.Value] = (updatedLast.Id.Value, lastLen);
 
                         paraModified = true;

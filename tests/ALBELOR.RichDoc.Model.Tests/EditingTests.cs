@@ -16,6 +16,11 @@ public class EditingTests
         var replaced = engine.Run(typed.NewState, InputType.InsertText, new Selection(Pos(state, 0, 0, 7), Pos(state, 0, 0, 12)), "there");
         Assert.Equal("Hello, there", replaced.Markup());
         Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 12)), replaced.NewState.Selection);
+
+        (engine, state) = Load("ab @[u](U)![](x) cd");
+        var overNodes = engine.Run(state, InputType.InsertText, new Selection(Pos(state, 0, 0, 1), Pos(state, 0, 3, 3)), "X");
+        Assert.Equal("aX", overNodes.Markup());
+        Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 2)), overNodes.NewState.Selection);
     }
 
     [Fact]
@@ -25,6 +30,17 @@ public class EditingTests
         var result = new DocumentEngine(new DocumentIdProvider(100)).Run(state, InputType.InsertText, state.Selection, "X");
         Assert.Equal("abXkl", result.Markup());
         Assert.Equal(Selection.Cursor(new NodePos(2, 3)), result.NewState.Selection);
+
+        // An all-empty paragraph keeps its first text node, indexed, rather than a stand-in.
+        state = DocumentBuilder.Build("[p:1] {t:2}{t:3}\n[p:4] {t:5}x▲");
+        var normalized = new DocumentEngine(new DocumentIdProvider(100)).Run(state, InputType.InsertText, state.Selection, "y").NewState.DocumentState;
+        Assert.Equal(2u, ((ParagraphNode)normalized.Document.RootNodes[0]).Children.Single().Id);
+        Assert.Equal(1u, normalized.ParentLookup[2]);
+
+        // Text typed after an empty list item read from markup lands in its own paragraph.
+        (var engine, state) = Load("- \n\nhello");
+        var typed = engine.Run(state, InputType.InsertText, Selection.Cursor(Pos(state, 1, 0, 5)), "!");
+        Assert.Equal("- \n\nhello!?", engine.Run(typed.NewState, InputType.InsertText, typed.NewState.Selection, "?").Markup());
     }
 
     [Fact]
@@ -51,6 +67,10 @@ public class EditingTests
         var result = engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 0, 0, 5)));
         Assert.Equal("Hell", result.Markup());
         Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 4)), result.NewState.Selection);
+
+        // At the start of a text that follows another text, the character before goes.
+        var built = DocumentBuilder.Build("[p:1] {t:2}ab{t:3}▲cd");
+        Assert.Equal("acd", new DocumentEngine(new DocumentIdProvider(100)).Run(built, InputType.DeleteContentBackward, built.Selection).Markup());
     }
 
     [Fact]
@@ -60,6 +80,11 @@ public class EditingTests
         var result = engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 1, 0, 0)));
         Assert.Equal("Hello**world**", result.Markup());
         Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 5)), result.NewState.Selection);
+
+        (engine, state) = Load("- \n\nb");
+        Assert.Equal("- b", engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 1, 0, 0))).Markup());
+        (engine, state) = Load("![a](i.png)\n\nb");
+        Assert.Equal("![a](i.png)\n\nb", engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 1, 0, 0))).Markup());
     }
 
     [Fact]
@@ -85,6 +110,21 @@ public class EditingTests
         Assert.Single(((ParagraphNode)result.NewState.DocumentState.Document.RootNodes[0]).Children);
         Assert.Equal(Selection.Cursor(Pos(state, 0, 0, 3)), result.NewState.Selection);
         Assert.Equal("ab @[u1](Ann) **cd**", engine.EnactUndo(result.NewState, undo).Markup());
+
+        // Emptying the text after a mention keeps the caret there, so the next Backspace takes the mention.
+        (engine, state) = Load("ab@[u1](Ann)c");
+        var emptied = engine.Run(state, InputType.DeleteContentBackward, Selection.Cursor(Pos(state, 0, 2, 1)));
+        Assert.Equal("ab", engine.Run(emptied.NewState, InputType.DeleteContentBackward, emptied.NewState.Selection).Markup());
+
+        // A mention that opens the paragraph comes back before its text.
+        (engine, state) = Load("@[u1](Ann) hi");
+        caret = Selection.Cursor(Pos(state, 0, 1, 0));
+        result = engine.Run(state, InputType.DeleteContentBackward, caret);
+        undo.PushUndo(result.InverseOperations, caret);
+        Assert.Equal(" hi", result.Markup());
+        var restored = engine.EnactUndo(result.NewState, undo);
+        Assert.Equal(("@[u1](Ann) hi", caret), (restored.Markup(), restored.Selection));
+        Assert.Equal(" hXi", engine.Run(engine.EnactRedo(restored, undo), InputType.InsertText, Selection.Cursor(Pos(state, 0, 1, 2)), "X").Markup());
     }
 
     [Fact]

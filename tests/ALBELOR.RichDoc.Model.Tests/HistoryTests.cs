@@ -62,6 +62,32 @@ public class HistoryTests
 
         Assert.Equal("# Titleitem one", result.Markup());
         Assert.Equal("# Title\n\n- item one", engine.EnactUndo(result.NewState, undo).Markup());
+
+        (engine, state) = Load("ab @[u](U)\n\ncd");
+        caret = Selection.Cursor(Pos(state, 1, 0, 0));
+        result = engine.Run(state, InputType.DeleteContentBackward, caret);
+        undo.PushUndo(result.InverseOperations, caret);
+        Assert.Equal("ab @[u](U)cd", result.Markup());
+        var undone = engine.EnactUndo(result.NewState, undo);
+        Assert.Equal("ab @[u](U)\n\ncd", undone.Markup());
+        var redone = engine.EnactRedo(undone, undo);
+        Assert.Equal("ab @[u](U)cXd", engine.Run(redone, InputType.InsertText, Selection.Cursor(Pos(redone, 0, 2, 1)), "X").Markup());
+    }
+
+    [Fact]
+    public void UndoOfADeleteOverNodesAndMarks_RestoresThem()
+    {
+        const string markup = "a**bc** @[u](U) de\n\nf ![](x) g*hi*";
+        var (engine, state) = Load(markup);
+        var undo = new UndoManager();
+        var selection = new Selection(Pos(state, 0, 0, 2), Pos(state, 1, 2, 3));
+        var result = engine.Run(state, InputType.DeleteContentBackward, selection);
+        undo.PushUndo(result.InverseOperations, selection);
+        Assert.Equal("a**b***i*", result.Markup());
+
+        var undone = engine.EnactUndo(result.NewState, undo);
+        Assert.Equal((markup, selection), (undone.Markup(), undone.Selection));
+        Assert.Equal("a**b***i*", engine.EnactRedo(undone, undo).Markup());
     }
 
     [Fact]
