@@ -6,12 +6,12 @@ public class UndoManager
 {
     private readonly Stack<UndoItem> _undoStack = new();
     private readonly Stack<UndoItem> _redoStack = new();
-    private readonly int _maxHistoryEfficiency;
+    private readonly int _maxHistory;
 
     public UndoManager(int maxHistory = 100)
     {
         // Stored but never checked when pushing, so history size is not bounded here.
-        _maxHistoryEfficiency = maxHistory;
+        _maxHistory = maxHistory;
     }
 
     public void PushUndo(List<IDocumentOperation> inverseOps, Selection originalSelection, bool clearRedo = true)
