@@ -51,14 +51,12 @@ namespace ALBELOR.RichDoc.Model
                     var rest = line.Substring(line.IndexOf(BlockEnd) + 1).Trim();
                     if (!string.IsNullOrEmpty(rest))
                     {
-                        var id2 = currentPara.Id.Value;
-                        ParseInlines(rest, id2, currentInlines, nodeLookup, ref anchorPos, ref focusPos);
+                        ParseInlines(rest, currentPara.Id.Value, currentInlines, nodeLookup, ref anchorPos, ref focusPos);
                     }
                 }
                 else if (currentInlines != null && currentPara != null)
                 {
-                    var id2 = currentPara.Id.Value;
-                    ParseInlines(line, id2, currentInlines, nodeLookup, ref anchorPos, ref focusPos);
+                    ParseInlines(line, currentPara.Id.Value, currentInlines, nodeLookup, ref anchorPos, ref focusPos);
                 }
             }
             // finalize last paragraph
@@ -76,7 +74,7 @@ namespace ALBELOR.RichDoc.Model
             {
                 var firstTextNode = nodeLookup.Values.OfType<TextNode>().FirstOrDefault();
                 // With no text run anywhere, the caret goes to node 0 at offset 0.
-                var nodeId = (uint)(firstTextNode?.Id.Value ?? 0);
+                var nodeId = firstTextNode?.Id.Value ?? 0;
                 anchorPos = new NodePos(nodeId, 0);
                 focusPos = new NodePos(nodeId, 0);
             }
@@ -98,7 +96,7 @@ namespace ALBELOR.RichDoc.Model
             var state = new DocumentState(new Document(blocks), nodeLookup, inlineToParaIndex);
             var selection = new Selection(anchorPos.Value, focusPos.Value, false);
 
-            return new EditorState(state, selection);;
+            return new EditorState(state, selection);
         }
 
         /// <summary>

@@ -524,9 +524,8 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         {
             foreach (var child in para.Children)
             {
-                var childId = child.Id;
-                newLookup.Remove(childId);
-                newParentLookup.Remove(childId);
+                newLookup.Remove(child.Id);
+                newParentLookup.Remove(child.Id);
             }
         }
 

@@ -335,11 +335,10 @@ public static class DocumentMarkdownSerializer
     private static string EscapeTextValue(string value)
     {
         if (string.IsNullOrEmpty(value)) return value;
-        var escaped = value
+        return value
             .Replace("\\", "\\\\")
             .Replace("\"", "\\\"")
             .Replace("\n", "\\n");
-        return escaped;
     }
 
     /// <summary>
@@ -797,9 +796,8 @@ public static class DocumentMarkdownSerializer
             // than their start order. Trailing line annotations follow.
             foreach (var (annType, startOffset, endOffset) in inlines)
             {
-                var annObj = new Annotation(annType,
-                    new BlockCharPos(startOffset), new BlockCharPos(endOffset), null);
-                blockAnnotations.Add(annObj);
+                blockAnnotations.Add(new Annotation(annType,
+                    new BlockCharPos(startOffset), new BlockCharPos(endOffset), null));
             }
             foreach (var bannLine in bannLines)
             {

@@ -56,7 +56,7 @@ public record DocumentState(
         foreach (var inline in paragraph.Children)
         {
             if (inline is null) continue;
-            var id = ((INode)inline).Id;
+            var id = inline.Id;
             nodeLookup[id] = inline;
             parentLookup[id] = paragraph.Id.Value;
         }

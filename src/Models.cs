@@ -134,7 +134,7 @@ namespace ALBELOR.RichDoc.Model
             // end of that text, e.g. text "abc" gives offset 3.
             if (index > 0 && para.Children[index - 1] is TextNode prevText)
             {
-                insertPos = new NodePos(prevText.Id!.Value, prevText.Value.Length);
+                insertPos = new NodePos(prevText.Id.Value, prevText.Value.Length);
             }
             else
             {
