@@ -123,15 +123,15 @@ namespace ALBELOR.RichDoc.Model
                     {
                         // Findet bestehende Marks (entfernen bei erneutem Ausführen) 
                         // oder wendet sie an (Toggle-Verhalten)
-                        var bounds = GetChronologicalStart(state, sel.Anchor, sel.Focus);
-                        var end = bounds == sel.Anchor ? sel.Focus : sel.Anchor;
-                        uint startBlockId = state.ParentLookup[bounds.NodeId];
+                        var start = GetChronologicalStart(state, sel.Anchor, sel.Focus);
+                        var end = start == sel.Anchor ? sel.Focus : sel.Anchor;
+                        uint startBlockId = state.ParentLookup[start.NodeId];
                         uint endBlockId = state.ParentLookup[end.NodeId];
                         int startIdx = state.Document.RootNodes.FindIndex(n => n.Id == startBlockId);
                         int endIdx = state.Document.RootNodes.FindIndex(n => n.Id == endBlockId);
                         var startBlock = (ParagraphNode)state.NodeLookup[startBlockId];
                         int startBlockLength = DocumentEngine.GetParagraphTotalLength(startBlock);
-                        int startOffset = DocumentEngine.GetAbsoluteOffsetInParagraph(startBlock, bounds);
+                        int startOffset = DocumentEngine.GetAbsoluteOffsetInParagraph(startBlock, start);
                         // If the selection ends in another block, the start block is processed up
                         // to its full length; the end block is handled separately below.
                         int endOffset = startBlockId != endBlockId ? startBlockLength : DocumentEngine.GetAbsoluteOffsetInParagraph(startBlock, end);
@@ -177,12 +177,12 @@ namespace ALBELOR.RichDoc.Model
                     {
                         var start = GetChronologicalStart(state, sel.Anchor, sel.Focus);
                         var end = start == sel.Anchor ? sel.Focus : sel.Anchor;
-                        uint startBlock = state.ParentLookup[start.NodeId];
-                        uint endBlock = state.ParentLookup[end.NodeId];
+                        uint startBlockId = state.ParentLookup[start.NodeId];
+                        uint endBlockId = state.ParentLookup[end.NodeId];
 
                         var allBlocks = state.Document.RootNodes;
-                        int idx1 = allBlocks.FindIndex(n => n.Id == startBlock);
-                        int idx2 = allBlocks.FindIndex(n => n.Id == endBlock);
+                        int idx1 = allBlocks.FindIndex(n => n.Id == startBlockId);
+                        int idx2 = allBlocks.FindIndex(n => n.Id == endBlockId);
 
                         for (int i = idx1; i <= idx2; i++)
                         {
@@ -212,12 +212,12 @@ namespace ALBELOR.RichDoc.Model
                     {
                         var start = GetChronologicalStart(state, sel.Anchor, sel.Focus);
                         var end = start == sel.Anchor ? sel.Focus : sel.Anchor;
-                        uint startBlock = state.ParentLookup[start.NodeId];
-                        uint endBlock = state.ParentLookup[end.NodeId];
+                        uint startBlockId = state.ParentLookup[start.NodeId];
+                        uint endBlockId = state.ParentLookup[end.NodeId];
 
                         var allBlocks = state.Document.RootNodes;
-                        int idx1 = allBlocks.FindIndex(n => n.Id == startBlock);
-                        int idx2 = allBlocks.FindIndex(n => n.Id == endBlock);
+                        int idx1 = allBlocks.FindIndex(n => n.Id == startBlockId);
+                        int idx2 = allBlocks.FindIndex(n => n.Id == endBlockId);
 
                         // Numbering counts only the paragraphs that become numbered. Example:
                         // three blocks where the second is already numbered give 1, (toggled to

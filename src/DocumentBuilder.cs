@@ -17,7 +17,7 @@ namespace ALBELOR.RichDoc.Model
         {
             var blocks = new List<BlockNode>();
             var nodeLookup = new Dictionary<uint, INode>();
-            var inlineToParaIndex = new Dictionary<uint, uint>();
+            var inlineToParaId = new Dictionary<uint, uint>();
             NodePos? anchorPos = null;
             NodePos? focusPos = null;
 
@@ -39,7 +39,7 @@ namespace ALBELOR.RichDoc.Model
                         blocks.Add(para);
                         nodeLookup[para.Id.Value] = para;
                         foreach (var inline in currentInlines)
-                            inlineToParaIndex[inline.Id] = para.Id.Value;
+                            inlineToParaId[inline.Id] = para.Id.Value;
                     }
                     // start new paragraph
                     var id = ParseId(line, ParagraphStart);
@@ -66,7 +66,7 @@ namespace ALBELOR.RichDoc.Model
                 blocks.Add(para);
                 nodeLookup[para.Id.Value] = para;
                 foreach (var inline in currentInlines)
-                    inlineToParaIndex[inline.Id] = para.Id.Value;
+                    inlineToParaId[inline.Id] = para.Id.Value;
             }
 
             // ▲▼がどこにも無かったら、先頭の TextNode の先頭に置く
@@ -93,7 +93,7 @@ namespace ALBELOR.RichDoc.Model
                 foreach (var (key, ann) in annotations)
                     ((ParagraphNode)nodeLookup[key]).Annotations.Add(ann);
 
-            var state = new DocumentState(new Document(blocks), nodeLookup, inlineToParaIndex);
+            var state = new DocumentState(new Document(blocks), nodeLookup, inlineToParaId);
             var selection = new Selection(anchorPos.Value, focusPos.Value, false);
 
             return new EditorState(state, selection);

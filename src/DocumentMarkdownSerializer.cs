@@ -568,7 +568,7 @@ public static class DocumentMarkdownSerializer
                 // A line counts as a trailing annotation when it starts with '{' and the next
                 // character is not whitespace, unless it opens with an inline object. A body line
                 // that happens to look like this is taken as an annotation, and
-                // ParseAnnotationMeta drops it if it doesn't parse.
+                // ParseAnnotationLine drops it if it doesn't parse.
                 if (line.StartsWith('{') && line.Length > 1 && !char.IsWhiteSpace(line[1]) && !line.StartsWith("{inlineObject "))
                 {
                     bannLines.Add(line);
@@ -598,7 +598,7 @@ public static class DocumentMarkdownSerializer
 
             // Walk the embedded-markup string char by char
             var flatText = new System.Text.StringBuilder();
-            var inlines = new System.Collections.Generic.List<System.ValueTuple<string, int, int>>();
+            var inlineAnns = new System.Collections.Generic.List<System.ValueTuple<string, int, int>>();
             // special inline node at position (index in flatText)
             var specialNodes = new System.Collections.Generic.SortedDictionary<int, InlineNode>();
 
@@ -634,24 +634,24 @@ public static class DocumentMarkdownSerializer
                         && openStack.ElementAt(1) == (BoldType, openStack.Peek().StartOffset))
                     {
                         var italic = openStack.Pop();
-                        ToggleAnnotation(BoldType, flatText.Length, openStack, inlines);
+                        ToggleAnnotation(BoldType, flatText.Length, openStack, inlineAnns);
                         openStack.Push(italic);
                         i += 2;
                     }
                     else if (isDouble && openStack.Count > 0 && openStack.Peek().Type == ItalicType
                         && (!loneDouble || openStack.Any(o => o.Type == BoldType)))
                     {
-                        ToggleAnnotation(ItalicType, flatText.Length, openStack, inlines);
+                        ToggleAnnotation(ItalicType, flatText.Length, openStack, inlineAnns);
                         i++;
                     }
                     else if (isDouble)
                     {
-                        ToggleAnnotation(BoldType, flatText.Length, openStack, inlines);
+                        ToggleAnnotation(BoldType, flatText.Length, openStack, inlineAnns);
                         i += 2;
                     }
                     else
                     {
-                        ToggleAnnotation(ItalicType, flatText.Length, openStack, inlines);
+                        ToggleAnnotation(ItalicType, flatText.Length, openStack, inlineAnns);
                         i++;
                     }
                     continue;
@@ -659,7 +659,7 @@ public static class DocumentMarkdownSerializer
 
                 if (c == '_' && i + 1 < mlText.Length && mlText[i + 1] == '_')
                 {
-                    ToggleAnnotation(UnderlineType, flatText.Length, openStack, inlines);
+                    ToggleAnnotation(UnderlineType, flatText.Length, openStack, inlineAnns);
                     i += 2;
                     continue;
                 }
@@ -784,7 +784,7 @@ public static class DocumentMarkdownSerializer
                 // Open markers with no closing marker are closed at the end of the text, in pop
                 // order, innermost first.
                 var (openType, openStart) = openStack.Pop();
-                inlines.Add((openType, openStart, flatText.Length));
+                inlineAnns.Add((openType, openStart, flatText.Length));
             }
 
             // Build inline children from flat text and special nodes
@@ -794,14 +794,14 @@ public static class DocumentMarkdownSerializer
             var blockAnnotations = new System.Collections.Generic.List<Annotation>();
             // Inline annotations come first, in the order their closing markers were met rather
             // than their start order. Trailing line annotations follow.
-            foreach (var (annType, startOffset, endOffset) in inlines)
+            foreach (var (annType, startOffset, endOffset) in inlineAnns)
             {
                 blockAnnotations.Add(new Annotation(annType,
                     new BlockCharPos(startOffset), new BlockCharPos(endOffset), null));
             }
             foreach (var bannLine in bannLines)
             {
-                var ban = ParseAnnotationMeta(bannLine);
+                var ban = ParseAnnotationLine(bannLine);
                 if (ban != null)
                     blockAnnotations.Add(ban);
             }
@@ -907,7 +907,7 @@ public static class DocumentMarkdownSerializer
 
         // ---- Annotation line parsing ----
 
-        private static Annotation? ParseAnnotationMeta(string line)
+        private static Annotation? ParseAnnotationLine(string line)
         {
             if (line.Length < 2 || line[0] != '{' || line[line.Length - 1] != '}') return null;
             var inner = line.Substring(1, line.Length - 2).Trim();
