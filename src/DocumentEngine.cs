@@ -239,7 +239,7 @@ public class DocumentEngine(DocumentIdProvider idProvider)
     private DocumentState ExecuteAddAnnotation(DocumentState state, AddAnnotationOp op)
     {
         var paragraph = (ParagraphNode)state.NodeLookup[op.BlockId];
-        // C#-BERECHNUNG: Annotation zu den bestehenden Annotationen hinzufügen
+        // Annotation zu den bestehenden Annotationen hinzufügen
         var newAnnotations = new List<Annotation>(paragraph.Annotations) { op.Anno };
         var newParagraph = paragraph with { Annotations = newAnnotations };
         var newLookup = new Dictionary<uint, INode>(state.NodeLookup) { [op.BlockId] = newParagraph };
@@ -253,7 +253,7 @@ public class DocumentEngine(DocumentIdProvider idProvider)
         if (!state.NodeLookup.TryGetValue(op.BlockId, out var node) || node is not ParagraphNode paragraph)
             throw new ValidationError($"RemoveAnnotation fehlgeschlagen: Block {op.BlockId} existiert nicht oder ist kein ParagraphNode.");
 
-        // C#-BERECHNUNG: Alle Marker mit exakt diesem Offset und Typ entfernen
+        // Alle Marker mit exakt diesem Offset und Typ entfernen
         var newAnnotations = paragraph.Annotations.Where(anno =>
             !(anno.Type == op.Anno.Type &&
               anno.Start.Offset == op.Anno.Start.Offset &&
